@@ -21,7 +21,7 @@ public static class Combat
     {
         // ConditionTime is only counted while a condition is active.
         if (p.Condition == ConditionType.Normal) return;
-        p.ConditionTime += SimConfig.FixedDt;
+        p.ConditionTime += SimConfig.Dt;
         switch (p.Condition)
         {
             case ConditionType.Flinch:
@@ -78,7 +78,7 @@ public static class Combat
             return;
         }
         // An anchor in progress skips attack handling completely, debounce excepted.
-        if (p.AnchorPhase != AnchorPhase.None) return;
+        if (p.AnchorPhase != 0) return;
 
         if (!Melee.IsMelee(p.ActiveWeapon))
         {
@@ -123,7 +123,7 @@ public static class Combat
 
         // Time is advanced before the phase checks, so a phase ends on the first tick its time
         // reaches its length.
-        p.AttackTime += SimConfig.FixedDt;
+        p.AttackTime += SimConfig.Dt;
 
         var spec = Melee.Get(p.ActiveWeapon, p.CurrentAttack, p.ComboIndex);
         var activeKit = Melee.Kit(p.ActiveWeapon);
@@ -251,7 +251,7 @@ public static class Combat
                 if (p.AttackTime >= spec.Recovery)
                 {
                     if (p.CurrentAttack == AttackKind.Dash)
-                        p.DashChainUntilTick = world.Tick + (int)MathF.Ceiling(Sword.DashChainGrace / SimConfig.FixedDt);
+                        p.DashChainUntilTick = world.Tick + (int)MathF.Ceiling(Sword.DashChainGrace / SimConfig.Dt);
                     CancelAttack(p);
                 }
                 break;
@@ -263,7 +263,7 @@ public static class Combat
         // A flinching rider may still start a swing; stun, thrown, knockdown and get-up block it.
         if (p.Condition is not (ConditionType.Normal or ConditionType.Flinch)) return;
         // No attacking mid-dodge.
-        if (p.State is MovementState.Dashing or MovementState.Roll) return;
+        if (p.State == MovementState.Dodging) return;
 
         var kind = AttackKind.None;
         if (p.State == MovementState.Airborne)

@@ -149,9 +149,9 @@ namespace GameSim
             bool held = input.IsHeld(Buttons.Skill);
             bool pressed = input.WasPressed(Buttons.Skill);
 
-            // Stagger/knockback/surface/downed kill sustained skills, shield, anchor.
-            if (p.Condition == ConditionType.Stagger || p.Condition == ConditionType.Knockback ||
-                p.Condition == ConditionType.Surface || p.Condition == ConditionType.Downed ||
+            // Stun/thrown/knockdown/getting-up kill sustained skills, shield, anchor.
+            if (p.Condition == ConditionType.Stun || p.Condition == ConditionType.Thrown ||
+                p.Condition == ConditionType.Knockdown || p.Condition == ConditionType.GettingUp ||
                 (p.Condition == ConditionType.Flinch &&
                  (p.EquippedSkill == SkillType.Shield || p.EquippedSkill == SkillType.Anchoring ||
                   p.EquippedSkill == SkillType.Flying)))
@@ -175,7 +175,7 @@ namespace GameSim
                 case SkillType.Metallic:
                     TickSustained(p, held, pressed, MetalCost, MetalDrainPerSec);
                     // Heal applies on the tick of activation too, capped at MaxHp.
-                    if (p.SkillActive) p.Hp = MathF.Min(SimConfig.MaxHp, p.Hp + MetalHealPerSec * SimConfig.DeltaTime);
+                    if (p.SkillActive) p.Hp = MathF.Min(SimConfig.MaxHp, p.Hp + MetalHealPerSec * SimConfig.Dt);
                     break;
                 case SkillType.Block:
                     if (pressed && p.State != MovementState.Dodging) CastBlock(world, p);
@@ -198,7 +198,7 @@ namespace GameSim
             // Holdable while running (not while sprinting).
             bool canHold = held && !p.SprintActive && (p.State == MovementState.Grounded || p.State == MovementState.Airborne);
             if (!canHold) { p.SkillActive = false; p.SkillTimer = 0f; return; }
-            p.SkillTimer += SimConfig.DeltaTime;
+            p.SkillTimer += SimConfig.Dt;
             // Shield starts blocking and draining only after 0.2 s of continuous hold (12 ticks);
             // releasing earlier costs nothing and resets the timer.
             if (p.SkillTimer < ShieldDeployDelay) return;
@@ -255,10 +255,10 @@ namespace GameSim
                     // Marks SP as spent while rising so regen stays off for the whole pre-cast,
                     // even though no SP is drained here.
                     p.SpentSpThisTick = true;
-                    p.SkillTimer += SimConfig.DeltaTime;
+                    p.SkillTimer += SimConfig.Dt;
                     // Rise only for the first 0.3 s: 5 * 0.3 = 1.5 units total; after that the
                     // player hovers until release or jump.
-                    if (p.SkillTimer < AnchorRiseTime) p.Position.Y += AnchorRiseSpeed * SimConfig.DeltaTime;
+                    if (p.SkillTimer < AnchorRiseTime) p.Position.Y += AnchorRiseSpeed * SimConfig.Dt;
                     if (input.HasAim) p.FacingYaw = MathF.Atan2(input.AimX, input.AimZ);
                     // Jump cancels the pre-cast.
                     if (input.WasPressed(Buttons.Jump))
@@ -352,7 +352,7 @@ namespace GameSim
                 Box = new Aabb(new Vector3(c.X - half.X, p.Position.Y, c.Z - half.Z),
                                new Vector3(c.X + half.X, p.Position.Y + BlockHeight, c.Z + half.Z)),
                 Hp = BlockHp,
-                ExpiresAtTick = world.Tick + (int)MathF.Ceiling(BlockLifetime / SimConfig.DeltaTime)
+                ExpiresAtTick = world.Tick + (int)MathF.Ceiling(BlockLifetime / SimConfig.Dt)
             });
             p.LastSkillCastTick = world.Tick;
         }
@@ -374,7 +374,7 @@ namespace GameSim
             }
             if (target == null) return;
             // Bind the target for BindDuration and cut their sprint.
-            target.BoundUntilTick = world.Tick + (int)MathF.Ceiling(BindDuration / SimConfig.DeltaTime);
+            target.BoundUntilTick = world.Tick + (int)MathF.Ceiling(BindDuration / SimConfig.Dt);
             target.SprintActive = false;
             p.BindTargetId = target.Id;
         }

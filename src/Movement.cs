@@ -161,7 +161,7 @@ public static class Movement
         if (p.State == MovementState.Dodging || p.State == MovementState.WallStick) return;
         if (p.State == MovementState.Airborne && p.WallJumpLock) return;
         float? target = null;
-        if ((p.SprintActive || input.IsHeld(Buttons.Attack) || p.AttackPhase != AttackPhase.Idle ||
+        if ((p.SprintActive || input.IsHeld(Buttons.Attack) || p.AttackPhase != AttackPhase.None ||
              p.GuardActive || (p.EquippedSkill == SkillType.None && input.IsHeld(Buttons.Skill))) && input.HasAim)
         {
             target = MathF.Atan2(input.AimX, input.AimZ);
@@ -199,11 +199,11 @@ public static class Movement
         bool lunging = ((p.CurrentAttack == AttackKind.Dash && Melee.Kit(p.ActiveWeapon).DashIsLunge) ||
                         (p.CurrentAttack == AttackKind.Strong && Melee.Kit(p.ActiveWeapon).StrongLunges)) &&
                        p.AttackPhase is AttackPhase.Windup or AttackPhase.Active;
-        bool planted = (p.CurrentAttack == AttackKind.Weak && p.AttackPhase != AttackPhase.Idle)
+        bool planted = (p.CurrentAttack == AttackKind.Weak && p.AttackPhase != AttackPhase.None)
                        || (p.SkillActive && p.EquippedSkill == SkillType.Metallic);
-        bool slow = p.CurrentAttack == AttackKind.Dash && !Melee.Kit(p.ActiveWeapon).DashIsLunge && p.AttackPhase != AttackPhase.Idle;
+        bool slow = p.CurrentAttack == AttackKind.Dash && !Melee.Kit(p.ActiveWeapon).DashIsLunge && p.AttackPhase != AttackPhase.None;
         bool hopDive = p.CurrentAttack == AttackKind.JumpAttack && p.AttackPhase == AttackPhase.Windup;
-        float atkMove = p.CurrentAttack == AttackKind.Strong && p.AttackPhase != AttackPhase.Idle ? SimConfig.StrongAttackMoveMult : 1f;
+        float atkMove = p.CurrentAttack == AttackKind.Strong && p.AttackPhase != AttackPhase.None ? SimConfig.StrongAttackMoveMult : 1f;
 
         switch (p.State)
         {
@@ -377,7 +377,7 @@ public static class Movement
 
         if (p.State == MovementState.WallStick) return;
         if (p.Condition != ConditionType.Normal) return;
-        if (p.CurrentAttack == AttackKind.Dash && p.AttackPhase != AttackPhase.Idle) return;
+        if (p.CurrentAttack == AttackKind.Dash && p.AttackPhase != AttackPhase.None) return;
         if (!BufferFresh(world, p.JumpBufferedAtTick)) return;
 
         switch (p.State)

@@ -135,7 +135,7 @@ public static class NetProtocol
             // 직전 틱 상태/입력 버퍼/벽 접촉.
             w.Write(p.PrevSprintHeld); w.Write(p.JumpBufferedAtTick); w.Write(p.DodgeBufferedAtTick);
             w.Write(p.TouchingWall); WriteV3(w, p.WallNormal); w.Write(p.WallStickArrivalSpeed);
-            w.Write(p.PreCollisionHorizontalVel);
+            WriteV3(w, p.PreCollisionHorizontalVel);
             w.Write(p.AttackHoldTime); w.Write(p.ComboQueued); w.Write(p.DashChainUntilTick);
             w.Write(p.AttackWaveIndex);
             w.Write(p.ThrownRecovered);

@@ -89,8 +89,8 @@ public static class Ranged
         // Pressing the slot already held, or a slot beyond the loadout, is ignored, so no switch
         // lock is applied.
         if (want < 0 || want >= p.Loadout.Length || want == p.ActiveSlot) return;
-        if (p.Condition is ConditionType.Attacking or ConditionType.ChargedAttack
-            or ConditionType.Thrown or ConditionType.Dead) return;
+        if (p.Condition is ConditionType.Stun or ConditionType.Knockdown
+            or ConditionType.Thrown or ConditionType.GettingUp) return;
         if (p.State == MovementState.WallStick) return;
 
         // Switching drops any reload or rail charge, so a partial reload is lost and must restart

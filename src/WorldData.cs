@@ -16,7 +16,8 @@ public enum SkillType
     Block,
     Flying,
     Bind,
-    Metallic
+    Metallic,
+    None
 }
 
 public enum WeaponType
