@@ -350,6 +350,8 @@ public static class Combat
             if (!world.PvpAllowed(attacker.Position, victim.Position)) continue;
 
             ApplyHit(attacker, victim, in spec);
+            // A parry or a reflected death cancels the swing, so the rest of the wave is not hit.
+            if (attacker.AttackPhase != AttackPhase.Active) return;
         }
     }
 

@@ -372,7 +372,8 @@ namespace GameSim
                 // pattern as the anchor.
                 if (Ranged.RayVsPlayer(origin, dir, best, other, out float t)) { best = t; target = other; }
             }
-            if (target == null) return;
+            // As with shots, the nearest player along the ray is bound only where PvP is allowed.
+            if (target == null || !world.PvpAllowed(p.Position, target.Position)) return;
             // Bind the target for BindDuration and cut their sprint.
             target.BoundUntilTick = world.Tick + (int)MathF.Ceiling(BindDuration / SimConfig.Dt);
             target.SprintActive = false;

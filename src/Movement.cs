@@ -40,8 +40,8 @@ public static class Movement
     /// <summary>
     /// Reflects the facing off the wall when it points into the wall, then tilts it outward until
     /// its outward component reaches WallJumpMinExitDot. For example, a reflected direction with a
-    /// normal dot of 0 and a minimum of 0.5 gains half a normal and is renormalized, giving a dot
-    /// of about 0.45.
+    /// normal dot of 0 and a minimum of 0.5 keeps its sideways direction and leaves at a dot of
+    /// exactly 0.5.
     /// </summary>
     static void LaunchWallJump(PlayerState p)
     {
@@ -53,8 +53,8 @@ public static class Movement
         float minNormal = SimConfig.WallJumpMinExitDot;
         if (normal < minNormal)
         {
-            dir += p.WallNormal * (minNormal - normal);
-            dir = Vector3.Normalize(dir);
+            dir = Vector3.Normalize(dir - p.WallNormal * normal) * MathF.Sqrt(1f - minNormal * minNormal)
+                + p.WallNormal * minNormal;
         }
 
         // Keeps the speed the player arrived with when it exceeds the base wall-jump speed, so

@@ -99,13 +99,14 @@ public static class SimpleBot
         float dist = dir.Length();
 
         if (dist < 1e-2f) return input;
+        var td = world.Touchdown;
         // An invisible target is ignored unless it is both within 4 units and moving faster than 1
-        // unit per second horizontally.
+        // unit per second horizontally; carrying or racing for the ball goes on regardless.
         if (target.SkillActive && target.EquippedSkill == SkillType.Invisible
+            && (td == null || td.CarrierId != me.Id && td.CarrierId >= 0)
             && ((target.Velocity.X*target.Velocity.X + target.Velocity.Z*target.Velocity.Z) <= 1f
                 || dist > 4f)) return input;
         // touchdown mode: the carrier runs for the goal, a loose ball is raced for
-        var td = world.Touchdown;
         if (td != null)
         {
             if (td.CarrierId == me.Id)

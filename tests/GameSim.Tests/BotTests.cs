@@ -6,10 +6,10 @@ namespace GameSim.Tests;
 public class BotTests
 {
     /// <summary>Player 1 is the bot, against player 2; runs until `done` holds or `ticks` pass.</summary>
-    static bool RunBot(SimWorld world, int ticks, Func<bool>? done = null)
+    static bool RunBot(SimWorld world, int ticks, Func<bool>? done = null, InputCommand targetInput = default)
     {
         for (int t = 0; t < ticks && done?.Invoke() != true; t++)
-            world.Step(new Dictionary<int, InputCommand> { [1] = SimpleBot.Think(world, world.Players[1], world.Players[2]) });
+            world.Step(new Dictionary<int, InputCommand> { [1] = SimpleBot.Think(world, world.Players[1], world.Players[2]), [2] = targetInput });
         return done?.Invoke() ?? true;
     }
 
@@ -24,14 +24,19 @@ public class BotTests
         Assert.True(world.Players[2].Hp < SimConfig.MaxHp || world.Players[2].Deaths > 0);
     }
 
-    [Fact]
-    public void Bot_RacesForTheLooseBall_AndCarriesItToTheEnemyGoal()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void Bot_RacesForTheLooseBall_AndCarriesItToTheEnemyGoal(bool targetInvisible)
     {
         var world = World(new Vector3(0f, 0f, -6f), new Vector3(0f, 0f, -30f));
         world.StartTouchdown(TouchdownTests.Home, TouchdownTests.Goals);
         var td = world.Touchdown!;
+        world.Players[2].EquippedSkill = SkillType.Invisible;
+        var target = targetInvisible ? Input(Buttons.Skill, Buttons.Skill) : default;
 
-        Assert.True(RunBot(world, 120, () => td.CarrierId == 1));
-        Assert.True(RunBot(world, 300, () => td.Score[1] == 1));
+        Assert.True(RunBot(world, 120, () => td.CarrierId == 1, target));
+        Assert.Equal(targetInvisible, world.Players[2].SkillActive);
+        Assert.True(RunBot(world, 300, () => td.Score[1] == 1, target));
     }
 }

@@ -91,12 +91,15 @@ public class MeleeTests
         var attacker = world.Players[1];
         var guard = world.Players[2];
         guard.SetLoadout(WeaponType.CounterSword, WeaponType.Smg, WeaponType.Revolver);
+        var bystander = world.AddPlayer(3, new Vector3(0.6f, 0f, 1.5f));
+        bystander.FacingYaw = MathF.PI;
 
         world.Run(1, (1, Input(Buttons.Attack)), (2, Input(held: Buttons.Special)));
         world.Run(30, (2, Input(held: Buttons.Special)));
 
         Assert.Equal(parries, attacker.Condition == ConditionType.Stun);
         Assert.Equal(parries, guard.Hp == SimConfig.MaxHp);
+        Assert.Equal(parries, bystander.Hp == SimConfig.MaxHp);
     }
 
     [Fact]

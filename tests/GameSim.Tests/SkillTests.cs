@@ -85,16 +85,19 @@ public class SkillTests
         Assert.True(p.Position.Y > 1f);
     }
 
-    [Fact]
-    public void Bind_HoldsThePlayerInFrontInPlace()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void Bind_HoldsThePlayerInFrontInPlace_OnlyWherePvpIsAllowed(bool casterOutsidePvpZone)
     {
         var (world, _) = Casting(SkillType.Bind, new Vector3(0f, 0f, 5f));
         var target = world.Players[2];
+        if (casterOutsidePvpZone) world.PvpOnlyZone = new Aabb(new Vector3(-2f, 0f, 3f), new Vector3(2f, 3f, 7f));
 
         world.Run(1, (1, Input(Buttons.Skill, aim: Vector3.UnitZ)));
         world.Run(30, (2, Input(moveX: 1f)));
 
-        Assert.Equal(0f, target.Position.X);
+        Assert.Equal(!casterOutsidePvpZone, target.Position.X == 0f);
     }
 
     [Fact]
