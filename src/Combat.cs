@@ -334,9 +334,9 @@ public static class Combat
             if (MathF.Abs(toVictimFull.Y) > 1.6f) continue;
             Vector3 toVictim = new(toVictimFull.X, 0, toVictimFull.Z);
             float dist = toVictim.Length();
-            float rangeSlack = 0.34f;  // ~capsule radius: range is measured centre_to_centre
-            // Example: Range 2.2 reaches centres up to 2.54 m apart.
-            if (dist - rangeSlack > spec.Range) continue;
+            // Range is measured from the victim's capsule edge. Example: Range 2.2 reaches centres up
+            // to 2.54 m apart.
+            if (dist - SimConfig.PlayerRadius > spec.Range) continue;
             // Melee target must exist in front of us in the cone's horizontal plane.
             if (dist > 0.05f)
             {

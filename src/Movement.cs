@@ -4,8 +4,6 @@ namespace GameSim;
 
 public static class Movement
 {
-    const float FrameTime = 1f / 60f;
-
     /// <summary>
     /// Runs one 60 Hz tick. Facing and locomotion are settled before buffered jumps and dodges so
     /// that a dodge this tick overrides them. Gravity runs before the bind clamp and integration,
@@ -20,7 +18,7 @@ public static class Movement
             p.Velocity = Vector3.Zero;
             return;
         }
-        p.StateTime += FrameTime;
+        p.StateTime += SimConfig.Dt;
         // The wall stick ends on a timer, so the launch happens even without further input.
         if (p.State == MovementState.WallStick && p.StateTime >= SimConfig.WallStickDuration)
             LaunchWallJump(p);
@@ -173,7 +171,7 @@ public static class Movement
         if (target is { } t)
         {
             float diff = WrapAngle(t - p.FacingYaw);
-            float maxStep = SimConfig.TurnSpeedRadPerSec * FrameTime;
+            float maxStep = SimConfig.TurnSpeedRadPerSec * SimConfig.Dt;
             p.FacingYaw = WrapAngle(p.FacingYaw + Math.Clamp(diff, -maxStep, maxStep));
         }
     }
@@ -253,7 +251,7 @@ public static class Movement
     {
         var current = new Vector3(p.Velocity.X, 0, p.Velocity.Z);
         var delta = wishDir * targetSpeed - current;
-        float max = accel * FrameTime;
+        float max = accel * SimConfig.Dt;
         if (delta.Length() > max) delta = Vector3.Normalize(delta) * max;
         p.Velocity.X += delta.X;
         p.Velocity.Z += delta.Z;
@@ -271,7 +269,7 @@ public static class Movement
         float currentAlongWish = Vector3.Dot(vel, wishDir);
         float addSpeed = targetSpeed - currentAlongWish;
         if (addSpeed <= 0) return;
-        float maxAddAccel = accel * FrameTime;
+        float maxAddAccel = accel * SimConfig.Dt;
         float applied = MathF.Min(maxAddAccel, addSpeed);
         p.Velocity.X += wishDir.X * applied;
         p.Velocity.Z += wishDir.Z * applied;
@@ -307,7 +305,7 @@ public static class Movement
             return;
         }
 
-        float drop = friction * FrameTime;
+        float drop = friction * SimConfig.Dt;
         float scale = MathF.Max(0, speed - drop) / speed;
         p.Velocity.X *= scale;
         p.Velocity.Z *= scale;
@@ -320,7 +318,7 @@ public static class Movement
     /// </summary>
     static void ConsumeBufferedActions(SimWorld world, PlayerState p, in InputCommand input)
     {
-        int minTicksSinceDodgeWasIssued = (int)MathF.Ceiling(SimConfig.DodgeDuration / FrameTime);
+        int minTicksSinceDodgeWasIssued = (int)MathF.Ceiling(SimConfig.DodgeDuration / SimConfig.Dt);
         bool dodgePastGuardRelease = world.Tick - p.LastDodgeStartTick >= minTicksSinceDodgeWasIssued;
         if (BufferFresh(world, p.DodgeBufferedAtTick) && p.State != MovementState.Dodging && dodgePastGuardRelease)
         {
@@ -439,10 +437,10 @@ public static class Movement
         normal = Vector3.Zero;
         snapPos = p.Position;
         float best = float.MaxValue;
-        float radius = 0.34f + margin;
+        float radius = SimConfig.PlayerRadius + margin;
         foreach (var aabb in world.EnumerateSolids())
         {
-            if (p.Position.Y >= aabb.Max.Y || p.Position.Y + 1.15f <= aabb.Min.Y) continue;
+            if (p.Position.Y >= aabb.Max.Y || p.Position.Y + SimConfig.PlayerHeight <= aabb.Min.Y) continue;
             float nx = Math.Clamp(p.Position.X, aabb.Min.X, aabb.Max.X);
             float nz = Math.Clamp(p.Position.Z, aabb.Min.Z, aabb.Max.Z);
             float dx = p.Position.X - nx;
@@ -451,7 +449,8 @@ public static class Movement
             if (d < 0.01f || d > radius || d >= best) continue;
             best = d;
             normal = new Vector3(dx / d, 0, dz / d);
-            snapPos = new Vector3(nx + normal.X * 0.34f, p.Position.Y, nz + normal.Z * 0.34f);
+            snapPos = new Vector3(nx + normal.X * SimConfig.PlayerRadius, p.Position.Y,
+                                  nz + normal.Z * SimConfig.PlayerRadius);
         }
         return best < float.MaxValue;
     }
@@ -462,13 +461,13 @@ public static class Movement
         if (p.SkillActive && p.EquippedSkill == SkillType.Flying) return;
         if (p.State is MovementState.Grounded or MovementState.WallStick) return;
         float gMult = (p.State == MovementState.Airborne && p.SprintActive) ? SimConfig.AirDashGravityMult : 1f;
-        p.Velocity.Y -= SimConfig.Gravity * gMult * FrameTime;
+        p.Velocity.Y -= SimConfig.Gravity * gMult * SimConfig.Dt;
     }
 
     static void Integrate(PlayerState p)
     {
         p.PrevPosition = p.Position;
-        p.Position += p.Velocity * FrameTime;
+        p.Position += p.Velocity * SimConfig.Dt;
     }
 
     /// <summary>
@@ -483,7 +482,7 @@ public static class Movement
         // Horizontal pass: pop out of solids and stop pressing into them.
         foreach (var aabb in world.EnumerateSolids())
         {
-            if (!aabb.OverlapsCircleXZ(p.Position, 0.34f)) continue;
+            if (!aabb.OverlapsCircleXZ(p.Position, SimConfig.PlayerRadius)) continue;
 
             // Landing on the top surface from above.
             bool stepTop = p.PrevPosition.Y >= aabb.Max.Y - 0.001f
@@ -505,7 +504,7 @@ public static class Movement
                 continue;
             }
 
-            if (aabb.ResolveCircle(ref p.Position, 0.34f, 1.15f, out var normal2))
+            if (aabb.ResolveCircle(ref p.Position, SimConfig.PlayerRadius, SimConfig.PlayerHeight, out var normal2))
             {
                 p.TouchingWall = true;
                 p.WallNormal = normal2;
@@ -523,7 +522,8 @@ public static class Movement
         {
             // A box counts as support only if its top is at most 0.05 above the feet. This
             // tolerance lets a player resting on a top stay grounded.
-            if (aabb.Max.Y > groundY && aabb.Max.Y <= p.Position.Y + 0.05f && aabb.OverlapsCircleXZ(p.Position, 0.34f))
+            if (aabb.Max.Y > groundY && aabb.Max.Y <= p.Position.Y + 0.05f
+                && aabb.OverlapsCircleXZ(p.Position, SimConfig.PlayerRadius))
             {
                 groundY = aabb.Max.Y;
             }

@@ -81,12 +81,12 @@ public sealed class PlayerState
     /// The drain assumes 60 ticks per second. A rate of 30 per second removes 0.5 each tick, and Sp
     /// never goes below zero.
     /// </summary>
-    public void DrainSp(float perSecond) { Sp = System.MathF.Max(0f, Sp - perSecond * (1f / 60f)); SpentSpThisTick = true; }
+    public void DrainSp(float perSecond) { Sp = System.MathF.Max(0f, Sp - perSecond * SimConfig.Dt); SpentSpThisTick = true; }
     /// <summary>
     /// No regeneration happens on a tick where SP was spent or drained, so spending and
     /// regeneration never overlap in one tick. Regeneration caps at MaxSp.
     /// </summary>
-    public void RegenSp() { if (SpRegenBlocked || SpentSpThisTick) return; Sp = System.MathF.Min(SimConfig.MaxSp, Sp + SimConfig.SpRegenPerSec * (1f / 60f)); }
+    public void RegenSp() { if (SpRegenBlocked || SpentSpThisTick) return; Sp = System.MathF.Min(SimConfig.MaxSp, Sp + SimConfig.SpRegenPerSec * SimConfig.Dt); }
 
     public MovementState State;
     public float StateTime;

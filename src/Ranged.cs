@@ -396,9 +396,9 @@ public static class Ranged
         t = 0f;
         // The capsule radius equals PlayerRadius and the axis is inset by it top and bottom, so
         // the capsule spans from the feet to PlayerHeight.
-        const float barrel = 0.34f;
-        var a = target.Position + new Vector3(0f, barrel, 0f);
-        var b = target.Position + new Vector3(0f, SimConfig.PlayerHeight - barrel, 0f);
+        const float radius = SimConfig.PlayerRadius;
+        var a = target.Position + new Vector3(0f, radius, 0f);
+        var b = target.Position + new Vector3(0f, SimConfig.PlayerHeight - radius, 0f);
         var d = dir;
         var e = b - a;
         var o = origin - a;
@@ -423,7 +423,7 @@ public static class Ranged
 
         var rayPt = origin + d * u;
         var segPt = a + e * s;
-        if (Vector3.DistanceSquared(rayPt, segPt) > barrel * barrel) return false;
+        if (Vector3.DistanceSquared(rayPt, segPt) > radius * radius) return false;
 
         t = u;
         return true;
