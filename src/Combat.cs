@@ -388,10 +388,10 @@ public static class Combat
         // Metallic Transformation: halves the damage and reflects part of it back.
         if (victim.SkillActive && victim.EquippedSkill == SkillType.Metallic)
         {
-            dmg *= 0.5f;   // metal is tough, not immortal
+            dmg *= Skills.MetalDamageMult;   // metal is tough, not immortal
             // The reflection comes from the already halved damage. Example: 20 becomes 10 taken
             // and 2.5 reflected.
-            float back = dmg * 0.25f;
+            float back = dmg * Skills.MetalReflectFrac;
             attacker.Hp -= back;
             attacker.LastDamageTaken = back;
             attacker.LastHitByPlayerId = victim.Id;

@@ -145,7 +145,7 @@ namespace GameSim
         public static void Tick(SimWorld world, PlayerState p, in InputCommand input)
         {
             // Touchdown minigame: the ball carrier can't use skills (they just run).
-            if (world.Touchdown?.CarrierId == p.Id) { Deactivate(p); p.DrainSp(5f); return; }
+            if (world.Touchdown?.CarrierId == p.Id) { Deactivate(p); p.DrainSp(Fumbi.DrainPerSec); return; }
             bool held = input.IsHeld(Buttons.Skill);
             bool pressed = input.WasPressed(Buttons.Skill);
 
@@ -273,7 +273,7 @@ namespace GameSim
                     if (!held)
                     {
                         var dir = AimOf(p, in input);
-                        var origin = p.Position + new Vector3(0f, 0.85f, 0f);
+                        var origin = p.Position + new Vector3(0f, Ranged.MuzzleHeight, 0f);
                         float best = AnchorRange;
                         bool hit = false;
                         foreach (var s in world.EnumerateSolids())
@@ -362,7 +362,7 @@ namespace GameSim
             if (!p.TrySpendSp(BindCost)) return;
             p.LastSkillCastTick = world.Tick;
             var dir = AimOf(p, in input);
-            var origin = p.Position + new Vector3(0f, 0.85f, 0f);
+            var origin = p.Position + new Vector3(0f, Ranged.MuzzleHeight, 0f);
             PlayerState target = null;
             float best = BindRange;
             foreach (var (id, other) in world.Players)

@@ -13,7 +13,7 @@ public sealed class MeleeKit
     /// </summary>
     public AttackSpec? JumpAtk;
     public AttackSpec? DashAtk;
-    public float LungeSpeed = 14f;
+    public float LungeSpeed = Sword.DashLungeSpeed;
     public bool HasGuard;                  // hold Special to parry a hit into a stun
     public bool StrongLunges;              // heavy attack keeps pushing forward during windup and active
     public bool DashIsLunge = true;        // dash attack keeps pushing forward during windup and active

@@ -213,7 +213,7 @@ public static class Movement
                     float speed = (p.SprintActive ? SimConfig.SprintSpeed : SimConfig.RunSpeed) * atkMove * Ranged.MoveMult(p.ActiveWeapon)
                                    * (p.GuardActive ? 0.5f : 1f)
                                    * (slow ? 0.75f : 1f)
-                                   * (p.RailCharging ? 0.55f : 1f);
+                                   * (p.RailCharging ? RailSpec.ChargingMoveMult : 1f);
                     if (input.HasMove && free)
                         AccelerateHorizontal(p, new Vector3(input.MoveX, 0, input.MoveZ), speed, SimConfig.GroundAccel);
                     else ApplyFriction(p, SimConfig.GroundFriction);

@@ -35,11 +35,11 @@ public sealed class PlayerState
     public int ActiveSlot;                 // 현재 들고 있는 슬롯 인덱스
     public float WeaponSwitchLock;         // 교체 직후 잠금 시간.
     // 무기별 잔탄. SMG=총알 개수 / Revolver+Shotgun=실린더 발수 / Rail=충전 샷 수.
-    public int SmgAmmo = 30;
-    public int HandGunAmmo = 15;
-    public int RevolverAmmo = 7;
-    public int ShotgunAmmo = 8;
-    public int RailAmmo = 4;
+    public int SmgAmmo = SmgSpec.MagSize;
+    public int HandGunAmmo = HandGunSpec.MagSize;
+    public int RevolverAmmo = RevolverSpec.MagSize;
+    public int ShotgunAmmo = ShotgunSpec.MagSize;
+    public int RailAmmo = RailSpec.MagSize;
     public float ReloadTimer;      // >0이면 탄창 교체 중
     /// <summary>
     /// The -1000 tick defaults read as "long ago", so cooldown checks against them pass from the

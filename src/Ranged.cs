@@ -16,11 +16,11 @@ public static class Ranged
     /// </summary>
     public static float MoveMult(WeaponType w) => Melee.IsMelee(w) ? Melee.Kit(w).MoveMult : w switch
     {
-        WeaponType.Smg => 0.9f,
-        WeaponType.HandGun => 1f,
-        WeaponType.Revolver => 0.85f,
-        WeaponType.BurstShotgun => 0.82f,
-        WeaponType.RailGun => 0.85f,
+        WeaponType.Smg => SmgSpec.MoveMult,
+        WeaponType.HandGun => HandGunSpec.MoveMult,
+        WeaponType.Revolver => RevolverSpec.MoveMult,
+        WeaponType.BurstShotgun => ShotgunSpec.MoveMult,
+        WeaponType.RailGun => RailSpec.MoveMult,
         _ => 1f,
     };
 
@@ -48,32 +48,31 @@ public static class Ranged
 
     public static int MagSize(WeaponType w) => w switch
     {
-        WeaponType.Smg => 30,
-        WeaponType.HandGun => 15,
-        WeaponType.Revolver => 7,
-        WeaponType.BurstShotgun => 8,
-        WeaponType.RailGun => 4,
+        WeaponType.Smg => SmgSpec.MagSize,
+        WeaponType.HandGun => HandGunSpec.MagSize,
+        WeaponType.Revolver => RevolverSpec.MagSize,
+        WeaponType.BurstShotgun => ShotgunSpec.MagSize,
+        WeaponType.RailGun => RailSpec.MagSize,
         _ => 0,
     };
 
     public static float ReloadTime(WeaponType w) => w switch
     {
-        WeaponType.Smg => 2f,
-        WeaponType.HandGun => 2.2f,
-        WeaponType.Revolver => 3f,
-        WeaponType.BurstShotgun => 2.8f,
-        WeaponType.RailGun => 3.2f,
+        WeaponType.Smg => SmgSpec.ReloadTime,
+        WeaponType.HandGun => HandGunSpec.ReloadTime,
+        WeaponType.Revolver => RevolverSpec.ReloadTime,
+        WeaponType.BurstShotgun => ShotgunSpec.ReloadTime,
+        WeaponType.RailGun => RailSpec.ReloadTime,
         _ => 2f,
     };
 
     public static void RefillAll(PlayerState p)
     {
-        // These counts must match MagSize.
-        p.SmgAmmo = 30;
-        p.HandGunAmmo = 15;
-        p.RevolverAmmo = 7;
-        p.ShotgunAmmo = 8;
-        p.RailAmmo = 4;
+        p.SmgAmmo = SmgSpec.MagSize;
+        p.HandGunAmmo = HandGunSpec.MagSize;
+        p.RevolverAmmo = RevolverSpec.MagSize;
+        p.ShotgunAmmo = ShotgunSpec.MagSize;
+        p.RailAmmo = RailSpec.MagSize;
         p.ReloadTimer = 0f;
         p.RailCharge = 0f; p.RailCharging = false;
     }
@@ -164,10 +163,10 @@ public static class Ranged
         // 7.5 shots a second.
         int interval = w switch
         {
-            WeaponType.Smg => 8,
-            WeaponType.HandGun => 24,
-            WeaponType.Revolver => 50,
-            _ => 50,
+            WeaponType.Smg => SmgSpec.RofTicks,
+            WeaponType.HandGun => HandGunSpec.RofTicks,
+            WeaponType.Revolver => RevolverSpec.RofTicks,
+            _ => ShotgunSpec.RofTicks,
         };
         if (world.Tick - p.LastShotTick < interval) return;
         p.LastShotTick = world.Tick;
@@ -182,11 +181,11 @@ public static class Ranged
                     // sustained fire repeats it.
                     var (yaw, pitch) = SmgSpec.Spread[p.ShotIndex % SmgSpec.Spread.Length];
                     p.ShotIndex++;
-                    FirePellet(world, p, baseAim, yaw, pitch, 8f, 45f, 0f, true, false, 0.08f);
+                    FirePellet(world, p, baseAim, yaw, pitch, SmgSpec.Damage, SmgSpec.Range, 0f, true, false, 0.08f);
                     break;
                 }
             case WeaponType.HandGun:
-                FirePellet(world, p, baseAim, 0f, 0f, 13f, 35f, 0f, true, false, 0.12f);
+                FirePellet(world, p, baseAim, 0f, 0f, HandGunSpec.Damage, HandGunSpec.Range, 0f, true, false, 0.12f);
                 break;
             case WeaponType.Revolver:
                 for (int i = 0; i < RevolverSpec.Pellets.Length; i++)
@@ -194,14 +193,16 @@ public static class Ranged
                     var (yaw, pitch) = RevolverSpec.Pellets[i];
                     // Only the centre revolver pellet draws the tracer and has no knockback. The
                     // remaining pellets push.
-                    FirePellet(world, p, baseAim, yaw, pitch, 11f, 25f, i > 0 ? 2.6f : 0f, i == 0, false, 0.18f);
+                    FirePellet(world, p, baseAim, yaw, pitch, RevolverSpec.DamagePerPellet, RevolverSpec.Range,
+                        i > 0 ? RevolverSpec.KnockbackForce : 0f, i == 0, false, 0.18f);
                 }
                 break;
             case WeaponType.BurstShotgun:
                 for (int i = 0; i < ShotgunSpec.Pellets.Length; i++)
                 {
                     var (yaw, pitch) = ShotgunSpec.Pellets[i];
-                    FirePellet(world, p, baseAim, yaw, pitch, 9f, 18f, 1.6f, i == 0, false,
+                    FirePellet(world, p, baseAim, yaw, pitch, ShotgunSpec.DamagePerPellet, ShotgunSpec.Range,
+                        ShotgunSpec.KnockbackForce, i == 0, false,
                         0.25f, 5f, 0.3f);
                 }
                 break;
@@ -219,7 +220,7 @@ public static class Ranged
         {
             p.RailCharging = true;
             // Charge fills from 0 to 1 in 1.2 seconds of holding and is capped at 1.
-            p.RailCharge = MathF.Min(1f, p.RailCharge + SimConfig.Dt / 1.2f);
+            p.RailCharge = MathF.Min(1f, p.RailCharge + SimConfig.Dt / RailSpec.ChargeTime);
             return;
         }
         // The shot fires on the first tick after Attack is no longer held, or once ammo or
@@ -230,10 +231,10 @@ public static class Ranged
             p.RailAmmo--;
             // Rail damage scales from 30 to 140, e.g. a half charge deals 30+55=85. A charge of at
             // least 0.95 also throws.
-            float railDmg = 30f + 110f * p.RailCharge;
+            float railDmg = RailSpec.DamageMin + (RailSpec.DamageMax - RailSpec.DamageMin) * p.RailCharge;
             Vector3 aim = AimOf(p, input);
-            bool throwOnHit = p.RailCharge >= 0.95f;
-            FirePellet(world, p, aim, 0f, 0f, railDmg, 150f, 0f, true, throwOnHit, 0.35f);
+            bool throwOnHit = p.RailCharge >= RailSpec.FullChargeThreshold;
+            FirePellet(world, p, aim, 0f, 0f, railDmg, RailSpec.Range, 0f, true, throwOnHit, 0.35f);
             if (p.RailAmmo == 0) p.ReloadTimer = ReloadTime(WeaponType.RailGun);
         }
         p.RailCharging = false; p.RailCharge = 0f;
@@ -321,7 +322,7 @@ public static class Ranged
             // shield skill: a hit from the front costs a flat SP instead
             if (hitPlayer.SkillActive && hitPlayer.EquippedSkill == SkillType.Shield && Vector3.Dot(behindTarget, -localAim) > 0.15f)
             {
-                hitPlayer.Sp = MathF.Max(0f, hitPlayer.Sp - 4f);
+                hitPlayer.Sp = MathF.Max(0f, hitPlayer.Sp - Skills.ShieldBlockExtraSp);
                 hitPlayer.SpentSpThisTick = true;
                 hitPlayer.ShieldBlockTick = world.Tick;
                 return;
@@ -330,8 +331,8 @@ public static class Ranged
             float dmgFrac = 1f;
             if (hitPlayer.SkillActive && hitPlayer.EquippedSkill == SkillType.Metallic)
             {
-                dmgFrac = 0.5f;
-                float self = damage * mult * dmgFrac * 0.25f;
+                dmgFrac = Skills.MetalDamageMult;
+                float self = damage * mult * dmgFrac * Skills.MetalReflectFrac;
                 p.Hp -= self; p.LastDamageTaken = self;
                 p.LastHitByPlayerId = hitPlayer.Id; p.LastHitDir = -localAim;
                 if (p.Hp <= 0f) Combat.Respawn(p);
@@ -346,7 +347,7 @@ public static class Ranged
             hitPlayer.LastDamageTaken = dealt;
 
             if (hitPlayer.SkillActive && hitPlayer.EquippedSkill == SkillType.Flying)
-            { hitPlayer.SkillActive = false; hitPlayer.Sp = MathF.Max(0f, hitPlayer.Sp - 15f); hitPlayer.SpentSpThisTick = true; }
+            { hitPlayer.SkillActive = false; hitPlayer.Sp = MathF.Max(0f, hitPlayer.Sp - Skills.FlyHitSpDrain); hitPlayer.SpentSpThisTick = true; }
             hitPlayer.LastHitByPlayerId = p.Id;
             hitPlayer.LastHitDir = localAim;
             Mark(hitPlayer);
@@ -356,7 +357,7 @@ public static class Ranged
             {
                 hitPlayer.Condition = ConditionType.Thrown;
                 hitPlayer.ConditionTime = 0f; hitPlayer.ThrownRecovered = false;
-                hitPlayer.Velocity = localAim * 10f + new Vector3(0, 5f, 0);
+                hitPlayer.Velocity = localAim * RailSpec.ThrowForce + new Vector3(0, RailSpec.ThrowUpForce, 0);
                 hitPlayer.State = MovementState.Airborne;
                 hitPlayer.AirborneFromJump = false;
                 hitPlayer.WallJumpLock = false;

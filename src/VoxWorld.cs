@@ -52,7 +52,7 @@ public static class VoxWorld
                 case "ray2": landings.Add((2, m.Box)); break;
                 // Lifted 0.22 above the marker's floor so the ball starts clear of the surface
                 // instead of inside it.
-                case "ball": ballSpawn = Center(m.Box) + new Vector3(0f, 0.22f, 0f); break;
+                case "ball": ballSpawn = Center(m.Box) + new Vector3(0f, Fumbi.HoverHeight, 0f); break;
                 case "spawn1": spawns[1] = Center(m.Box); break;
                 case "spawn2": spawns[2] = Center(m.Box); break;
                 // Only the last 'pvp' marker counts; with none, the zone stays null after the
