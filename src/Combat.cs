@@ -103,7 +103,7 @@ public static class Combat
         // Buffer a chain input while a weak swing is going.
         if (input.WasPressed(Buttons.Attack) && p.AttackPhase != AttackPhase.None
             && p.CurrentAttack == AttackKind.Weak
-            && p.ComboIndex < Melee.Kit(p.ActiveWeapon).Combo.Length - 1)
+            && p.ComboIndex < kit.Combo.Length - 1)
             p.ComboQueued = true;
         // Attack during the dash's recovery chains straight into the Strong attack.
         if (input.WasPressed(Buttons.Attack) && p.CurrentAttack == AttackKind.Dash
@@ -112,7 +112,7 @@ public static class Combat
             // The Strong windup starts partway in, just like the chain from the dash grace window.
             p.CurrentAttack = AttackKind.Strong;
             p.AttackPhase = AttackPhase.Windup;
-            p.AttackTime = Melee.Kit(p.ActiveWeapon).Strong.Windup * Sword.DashChainHeadStart;
+            p.AttackTime = kit.Strong.Windup * Sword.DashChainHeadStart;
             p.ComboIndex = 0;
             p.DashChainUntilTick = -1;
         }
@@ -126,11 +126,10 @@ public static class Combat
         p.AttackTime += SimConfig.Dt;
 
         var spec = Melee.Get(p.ActiveWeapon, p.CurrentAttack, p.ComboIndex);
-        var activeKit = Melee.Kit(p.ActiveWeapon);
 
         // Lunging attacks keep pushing forward every tick of windup and active.
-        if ((p.CurrentAttack == AttackKind.Dash && activeKit.DashIsLunge
-            || p.CurrentAttack == AttackKind.Strong && activeKit.StrongLunges)
+        if ((p.CurrentAttack == AttackKind.Dash && kit.DashIsLunge
+            || p.CurrentAttack == AttackKind.Strong && kit.StrongLunges)
             && p.AttackPhase is AttackPhase.Windup or AttackPhase.Active)
         {
             // A smooth sine over the swing's full windup+active length.
@@ -142,7 +141,7 @@ public static class Combat
             float ease = MathF.Sin(phaseT * MathF.PI);
             // Speed never drops below 20% of LungeSpeed, so the lunge still moves at the start and
             // end of the sine curve.
-            float speed = activeKit.LungeSpeed * (0.20f + 0.80f * ease);
+            float speed = kit.LungeSpeed * (0.20f + 0.80f * ease);
             p.Velocity.X = MathF.Sin(p.FacingYaw) * speed;
             p.Velocity.Z = MathF.Cos(p.FacingYaw) * speed;
 

@@ -305,11 +305,9 @@ namespace GameSim
                     }
                     var toAnchor = (p.AnchorPoint - (p.Position + new Vector3(0f, 0.6f, 0f)));
                     float dist = toAnchor.Length();
-                    float reachDist = 0.4f;
-                    // Pull ends when within 0.9 of the anchor (the 0.4 * 1.5 = 0.6 floor never
-                    // wins), on touching a wall, or on landing; all three end in a jump-height hop
-                    // so the player clears the ledge.
-                    if (dist <= MathF.Max(0.9f, reachDist * 1.5f) || p.TouchingWall || p.State == MovementState.Grounded)
+                    // Pull ends when within 0.9 of the anchor, on touching a wall, or on landing; all
+                    // three end in a jump-height hop so the player clears the ledge.
+                    if (dist <= 0.9f || p.TouchingWall || p.State == MovementState.Grounded)
                     {
                         // Snap only when close: dist is divided below, so near zero is skipped,
                         // and beyond 2 a wall or ground stop would teleport too far.
