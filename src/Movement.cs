@@ -319,8 +319,8 @@ public static class Movement
     static void ConsumeBufferedActions(SimWorld world, PlayerState p, in InputCommand input)
     {
         int minTicksSinceDodgeWasIssued = (int)MathF.Ceiling(SimConfig.DodgeDuration / SimConfig.Dt);
-        bool dodgePastGuardRelease = world.Tick - p.LastDodgeStartTick >= minTicksSinceDodgeWasIssued;
-        if (BufferFresh(world, p.DodgeBufferedAtTick) && p.State != MovementState.Dodging && dodgePastGuardRelease)
+        bool dodgeCooledDown = world.Tick - p.LastDodgeStartTick >= minTicksSinceDodgeWasIssued;
+        if (BufferFresh(world, p.DodgeBufferedAtTick) && p.State != MovementState.Dodging && dodgeCooledDown)
         {
             switch (p.Condition)
             {
@@ -504,15 +504,15 @@ public static class Movement
                 continue;
             }
 
-            if (aabb.ResolveCircle(ref p.Position, SimConfig.PlayerRadius, SimConfig.PlayerHeight, out var normal2))
+            if (aabb.ResolveCircle(ref p.Position, SimConfig.PlayerRadius, SimConfig.PlayerHeight, out var normal))
             {
                 p.TouchingWall = true;
-                p.WallNormal = normal2;
-                float intoNormal = Vector3.Dot(new Vector3(p.Velocity.X, 0, p.Velocity.Z), -normal2);
+                p.WallNormal = normal;
+                float intoNormal = Vector3.Dot(new Vector3(p.Velocity.X, 0, p.Velocity.Z), -normal);
                 if (intoNormal > 0)
                 {
-                    p.Velocity.X += normal2.X * intoNormal;
-                    p.Velocity.Z += normal2.Z * intoNormal;
+                    p.Velocity.X += normal.X * intoNormal;
+                    p.Velocity.Z += normal.Z * intoNormal;
                 }
             }
         }

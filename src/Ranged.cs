@@ -1,4 +1,4 @@
-// RangedCombat.cs — guns + reload for the sim.
+// Ranged.cs — guns + reload for the sim.
 namespace GameSim;
 
 using System;
@@ -141,14 +141,14 @@ public static class Ranged
             return;
         }
 
-        bool stunned = p.WeaponSwitchLock > 0f
+        bool blocked = p.WeaponSwitchLock > 0f
                        || p.Condition is not (ConditionType.Normal or ConditionType.Flinch)
                        || p.State is MovementState.Dodging or MovementState.WallStick;
 
-        if (w == WeaponType.RailGun) { TickRail(world, p, input, stunned); return; }
+        if (w == WeaponType.RailGun) { TickRail(world, p, input, blocked); return; }
 
         p.RailCharging = false;
-        if (stunned) return;
+        if (blocked) return;
         // semi-auto guns fire per press, the SMG while held
         if (w is WeaponType.HandGun or WeaponType.Revolver or WeaponType.BurstShotgun ? !input.WasPressed(Buttons.Attack) : !input.IsHeld(Buttons.Attack)) return;
 
@@ -256,7 +256,7 @@ public static class Ranged
     {
         Vector3 aim = ApplySpread(baseAim, yawOff, pitchOff);
         Vector3 origin = p.Position + new Vector3(0, MuzzleHeight, 0);
-        void Mark(PlayerState target)
+        void ApplyKnockback(PlayerState target)
         {
             if (knockback <= 0f) return;
             // Knockback is horizontal only. A shot fired straight up would make this a normalized
@@ -280,10 +280,10 @@ public static class Ranged
 
         PlayerState? hitPlayer = null;
         float playerT = wallT;
-        foreach (var (id, ac) in world.Players)
+        foreach (var (id, other) in world.Players)
         {
             if (id == p.Id) continue;
-            if (RayVsPlayer(origin, aim, playerT, ac, out float pt)) { playerT = pt; hitPlayer = ac; }
+            if (RayVsPlayer(origin, aim, playerT, other, out float pt)) { playerT = pt; hitPlayer = other; }
         }
 
         Vector3 pelletEnd = origin + aim * playerT;
@@ -313,14 +313,14 @@ public static class Ranged
 
             var localAim = new Vector3(aim.X, 0, aim.Z);
             localAim = Vector3.Normalize(localAim);
-            var behindTarget = new Vector3(MathF.Sin(hitPlayer.FacingYaw), 0, MathF.Cos(hitPlayer.FacingYaw));
+            var targetForward = new Vector3(MathF.Sin(hitPlayer.FacingYaw), 0, MathF.Cos(hitPlayer.FacingYaw));
             // The target's facing points along the shot when it is hit from behind. A dot product
             // above 0.3 adds a flat bonus, e.g. a body hit from behind gives 1+0.5=1.5.
-            if (Vector3.Dot(behindTarget, localAim) > 0.3f)
+            if (Vector3.Dot(targetForward, localAim) > 0.3f)
                 mult += h < LegsZoneFrac ? BackBonusLegs : BackBonus;
 
             // shield skill: a hit from the front costs a flat SP instead
-            if (hitPlayer.SkillActive && hitPlayer.EquippedSkill == SkillType.Shield && Vector3.Dot(behindTarget, -localAim) > 0.15f)
+            if (hitPlayer.SkillActive && hitPlayer.EquippedSkill == SkillType.Shield && Vector3.Dot(targetForward, -localAim) > 0.15f)
             {
                 hitPlayer.Sp = MathF.Max(0f, hitPlayer.Sp - Skills.ShieldBlockExtraSp);
                 hitPlayer.SpentSpThisTick = true;
@@ -350,7 +350,7 @@ public static class Ranged
             { hitPlayer.SkillActive = false; hitPlayer.Sp = MathF.Max(0f, hitPlayer.Sp - Skills.FlyHitSpDrain); hitPlayer.SpentSpThisTick = true; }
             hitPlayer.LastHitByPlayerId = p.Id;
             hitPlayer.LastHitDir = localAim;
-            Mark(hitPlayer);
+            ApplyKnockback(hitPlayer);
             // The throw is applied only to survivors, so a lethal full-charge hit respawns the
             // target instead of launching it.
             if (throwOnHit && hitPlayer.Hp > 0f)

@@ -116,11 +116,11 @@ public static class SimpleBot
                     {
                         // Heads for the centre of the first enemy goal found and aims along the
                         // path. Arriving within 0.1 leaves the input idle.
-                        Vector3 dogoal = Steer(new Vector3((goal.Min.X+goal.Max.X)/2, 0, (goal.Min.Z+goal.Max.Z)/2)) - me.Position;
-                        dogoal.Y = 0;
-                        float glen = dogoal.Length();
+                        Vector3 toGoal = Steer(new Vector3((goal.Min.X+goal.Max.X)/2, 0, (goal.Min.Z+goal.Max.Z)/2)) - me.Position;
+                        toGoal.Y = 0;
+                        float glen = toGoal.Length();
                         if (glen < 0.1f) break;
-                        var gd = dogoal / glen;
+                        var gd = toGoal / glen;
                         input.MoveX = gd.X; input.MoveZ = gd.Z; input.AimX = gd.X; input.AimZ = gd.Z;
                         if (glen > 4f) input.Held |= Buttons.Sprint;
                         break;
@@ -141,8 +141,8 @@ public static class SimpleBot
                 return input;
             }
             // A target standing inside an enemy-owned protected zone is not chased.
-            foreach (var (owner, j) in td.Protected)
-                if (owner != td.TeamOf(me.Id) && j.OverlapsCircleXZ(target.Position, 0.4f))
+            foreach (var (owner, zone) in td.Protected)
+                if (owner != td.TeamOf(me.Id) && zone.OverlapsCircleXZ(target.Position, 0.4f))
                     return input;
             Vector3 dest = Steer(target.Position);
             Vector3 dc = dest - target.Position;

@@ -76,8 +76,8 @@ public static class VoxWorld
         {
             // Ids 1 and 2 map to themselves; other ids alternate by parity, so 3 goes to team 1
             // and 4 to team 2.
-            int nature = id is >= 1 and <= 2 ? id : (id % 2 == 1 ? 1 : 2);
-            if (spawns.TryGetValue(nature, out var p)) { ps.SpawnPosition = p; ps.Position = p; ps.Velocity = Vector3.Zero; }
+            int team = id is >= 1 and <= 2 ? id : (id % 2 == 1 ? 1 : 2);
+            if (spawns.TryGetValue(team, out var spawn)) { ps.SpawnPosition = spawn; ps.Position = spawn; ps.Velocity = Vector3.Zero; }
         }
         // Ball mode starts only when both goals and a ball marker exist; otherwise it stays
         // stopped from the call above.
